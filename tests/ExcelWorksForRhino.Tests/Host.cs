@@ -23,11 +23,31 @@ internal sealed class Host : IDisposable
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder);
         Console.SetOut(Output);
         Answer();
+        HeadlessPlatform.ModalShown += OnModal;
         _core = new RhinoCore();
         PlugIn.LoadPlugIn(typeof(ExcelWorksPlugIn).Assembly.Location, out _);
     }
 
     public static RhinoDoc Doc => RhinoDoc.ActiveDoc;
+
+    /// <summary>The user's hand in the next modal dialogs.</summary>
+    public Action<Dialog>? Modal { get; set; }
+
+    private void OnModal(Dialog dialog) => Modal?.Invoke(dialog);
+
+    /// <summary>Writes the licence record; tests only write states that block use.</summary>
+    public void WriteState(string json)
+    {
+        Directory.CreateDirectory(Path.Combine(Folder, "ExcelWorks"));
+        File.WriteAllText(Path.Combine(Folder, "ExcelWorks", "licence.json"), json);
+    }
+
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 400 && !condition(); i++)
+            await Task.Delay(25);
+        Assert.True(condition());
+    }
 
     public void Answer(params string[] lines) => Console.SetIn(new StringReader(string.Join('\n', lines) + "\n"));
 
@@ -48,17 +68,16 @@ internal sealed class Host : IDisposable
     };
 
     /// <summary>Clicks and waits until the button is enabled again, when its async work is done.</summary>
-    public static async Task Click(Button button)
+    public static Task Click(Button button)
     {
         button.PerformClick();
-        for (var i = 0; i < 400 && !button.Enabled; i++)
-            await Task.Delay(25);
-        Assert.True(button.Enabled);
+        return Until(() => button.Enabled);
     }
 
     public void Dispose()
     {
         _core.Dispose();
+        HeadlessPlatform.ModalShown -= OnModal;
         LicensingService.Instance.StopAutomaticValidation();
         Console.SetOut(new StreamWriter(Stream.Null));
         Directory.Delete(Folder, true);
