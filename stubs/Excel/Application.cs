@@ -105,7 +105,7 @@ public sealed class Range(Worksheet worksheet, IReadOnlyList<IXLRange> areas)
     /// <summary>Column widths in points: characters of 7 pixels plus 5 pixels of padding, at 0.75 points a pixel.</summary>
     public double Width => Enumerable.Range(Column, LastColumn - Column + 1).Sum(column => (worksheet.Sheet.Column(column).Width * 7 + 5) * 0.75);
 
-    /// <summary>A scalar for one cell, else a 1-based two-dimensional array.</summary>
+    /// <summary>A scalar for one cell, else a 1-based two-dimensional array; setting it sets the first cell.</summary>
     public object? Value2
     {
         get
@@ -117,6 +117,7 @@ public sealed class Range(Worksheet worksheet, IReadOnlyList<IXLRange> areas)
                 values[cell.Address.RowNumber - Row + 1, cell.Address.ColumnNumber - Column + 1] = Value(cell.Value);
             return values;
         }
+        set => First.Value = XLCellValue.FromObject(value);
     }
 
     public string Text => First.GetFormattedString();

@@ -42,14 +42,18 @@ public sealed class PlugInTests
         Assert.Equal("Ready", Host.Find<Label>(panel, "Ready").Text);
     }
 
-    internal static void AddPersistedLink(RhinoDoc doc, string sheet, string address)
+    /// <summary>A block instance carrying a link's metadata, as a saved model holds it.</summary>
+    internal static void AddPersistedLink(RhinoDoc doc, string sheet, string address, int schema = 1)
+        => AddUserString(doc, $$"""
+            {"SchemaVersion":{{schema}},"Id":"{{Guid.NewGuid()}}","WorkbookPath":"/nowhere/Book.xlsx","WorkbookName":"Book.xlsx","SheetName":"{{sheet}}","Address":"{{address}}"}
+            """);
+
+    internal static void AddUserString(RhinoDoc doc, string json)
     {
         var index = doc.InstanceDefinitions.Add(Guid.NewGuid().ToString(), "", Point3d.Origin, [], []);
         var instance = doc.Objects.FindId(doc.Objects.AddInstanceObject(index, Transform.Translation(0, 0, 0)))!;
         var attributes = instance.Attributes.Duplicate();
-        attributes.SetUserString("ExcelWorks.Link", $$"""
-            {"SchemaVersion":1,"Id":"{{Guid.NewGuid()}}","WorkbookPath":"/nowhere/Book.xlsx","WorkbookName":"Book.xlsx","SheetName":"{{sheet}}","Address":"{{address}}"}
-            """);
+        attributes.SetUserString("ExcelWorks.Link", json);
         doc.Objects.ModifyAttributes(instance, attributes, true);
     }
 }
