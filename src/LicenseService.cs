@@ -252,8 +252,11 @@ public sealed class LicensingService
 
     private static void Save(LicenseState state)
     {
+        // Written beside the record and then moved over it, so a reader never sees half a record.
         Directory.CreateDirectory(ExcelWorksStorage.RootFolder);
-        File.WriteAllText(StatePath, JsonSerializer.Serialize(state));
+        var temporary = StatePath + ".tmp";
+        File.WriteAllText(temporary, JsonSerializer.Serialize(state));
+        File.Move(temporary, StatePath, true);
     }
 
     private static KeygenClient? CreateClient()

@@ -235,6 +235,8 @@ public sealed class LicensingTests : IDisposable
     [InlineData("""{"TrialStartedUtc":""", LicenseStatusKind.TrialExpired)]
     public void BlockedStatesDoNotAllowUse(string state, LicenseStatusKind kind)
     {
+        // No server answers, so the background check started at load leaves the record as written.
+        Environment.SetEnvironmentVariable("EXCELWORKS_KEYGEN_URL", "http://127.0.0.1:1");
         _host.WriteState(state);
         var status = Licensing.GetStatus();
         Assert.Equal(kind, status.Kind);
