@@ -12,8 +12,7 @@ public enum ObjectType : uint
     Curve = 4,
     Annotation = 512,
     InstanceReference = 4096,
-    Hatch = 65536,
-    AnyObject = uint.MaxValue
+    Hatch = 65536
 }
 
 public enum ObjectColorSource { ColorFromLayer, ColorFromObject }
@@ -24,7 +23,7 @@ public enum TextHorizontalAlignment { Left, Center, Right }
 
 public enum TextVerticalAlignment { Top, Middle, Bottom }
 
-public sealed record Font(string FaceName, bool Bold, bool Italic, bool Underlined);
+internal sealed record Font(string FaceName, bool Bold, bool Italic, bool Underlined);
 
 public class ObjectAttributes
 {
@@ -75,12 +74,11 @@ public class InstanceObject : RhinoObject
 
 public class InstanceDefinition
 {
-    internal InstanceDefinition(int index, string name, string description, IEnumerable<RhinoObject> objects)
-        => (Index, Name, Description, Objects) = (index, name, description, objects.ToArray());
+    internal InstanceDefinition(int index, string name, IEnumerable<RhinoObject> objects)
+        => (Index, Name, Objects) = (index, name, objects.ToArray());
 
     public int Index { get; }
     public string Name { get; }
-    public string Description { get; }
     public bool IsDeleted { get; internal set; }
     internal RhinoObject[] Objects { get; set; }
 

@@ -80,18 +80,17 @@ public class LineCurve : PolylineCurve
 
 public class Hatch : GeometryBase
 {
-    private Hatch(Curve boundary, int patternIndex) => (Boundary, PatternIndex) = (boundary, patternIndex);
+    private readonly Curve _boundary;
 
-    public Curve Boundary { get; }
-    public int PatternIndex { get; }
+    private Hatch(Curve boundary) => _boundary = boundary;
 
     /// <summary>One hatch for each closed boundary; open curves give none.</summary>
     public static Hatch[] Create(IEnumerable<Curve> curves, int hatchPatternIndex, double rotationRadians,
         double scale, double tolerance)
-        => curves.Where(curve => curve.IsClosed).Select(curve => new Hatch(curve, hatchPatternIndex)).ToArray();
+        => curves.Where(curve => curve.IsClosed).Select(curve => new Hatch(curve)).ToArray();
 
-    private protected override void Move(Vector3d offset) => Boundary.Transform(Geometry.Transform.Translation(offset));
-    public override BoundingBox GetBoundingBox(bool accurate) => Boundary.GetBoundingBox(accurate);
+    private protected override void Move(Vector3d offset) => _boundary.Transform(Geometry.Transform.Translation(offset));
+    public override BoundingBox GetBoundingBox(bool accurate) => _boundary.GetBoundingBox(accurate);
 }
 
 public class TextEntity : GeometryBase
@@ -99,7 +98,7 @@ public class TextEntity : GeometryBase
     public string PlainText { get; set; } = "";
     public double TextHeight { get; set; } = 1;
     public Plane Plane { get; set; } = Plane.WorldXY;
-    public DocObjects.Font Font { get; private set; } = new("Arial", false, false, false);
+    private DocObjects.Font Font { get; set; } = new("Arial", false, false, false);
     public DocObjects.TextHorizontalAlignment TextHorizontalAlignment { get; set; }
     public DocObjects.TextVerticalAlignment TextVerticalAlignment { get; set; }
 

@@ -66,8 +66,6 @@ namespace Rhino.DocObjects.Tables
     {
         private readonly List<RhinoObject> _objects = [];
 
-        public RhinoDoc Document { get; } = document;
-
         public IEnumerable<RhinoObject> GetObjectList(ObjectType filter)
             => _objects.Where(item => (item.ObjectType & filter) != 0).ToArray();
 
@@ -83,7 +81,7 @@ namespace Rhino.DocObjects.Tables
 
         public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform)
         {
-            var definition = Document.InstanceDefinitions[instanceDefinitionIndex];
+            var definition = document.InstanceDefinitions[instanceDefinitionIndex];
             if (definition is null || definition.IsDeleted)
                 return Guid.Empty;
             var instance = new InstanceObject(definition, instanceXform);
@@ -101,8 +99,6 @@ namespace Rhino.DocObjects.Tables
     {
         private readonly List<InstanceDefinition> _definitions = [];
 
-        public RhinoDoc Document { get; } = document;
-
         public InstanceDefinition? this[int index] => index >= 0 && index < _definitions.Count ? _definitions[index] : null;
 
         /// <summary>Returns the new definition's index, or -1 when the name is taken.</summary>
@@ -111,7 +107,7 @@ namespace Rhino.DocObjects.Tables
         {
             if (_definitions.Any(item => !item.IsDeleted && string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase)))
                 return -1;
-            _definitions.Add(new InstanceDefinition(_definitions.Count, name, description, Objects(geometry, attributes)));
+            _definitions.Add(new InstanceDefinition(_definitions.Count, name, Objects(geometry, attributes)));
             return _definitions.Count - 1;
         }
 
@@ -130,7 +126,7 @@ namespace Rhino.DocObjects.Tables
             if (definition is null || definition.IsDeleted)
                 return false;
             if (deleteReferences)
-                Document.Objects.DeleteReferences(definition);
+                document.Objects.DeleteReferences(definition);
             definition.IsDeleted = true;
             return true;
         }
