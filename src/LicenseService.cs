@@ -94,7 +94,7 @@ public sealed class LicensingService
                     $"The ExcelWorks licence expired on {state.ExpiresUtc:d}. Renew it to keep using ExcelWorks.");
             if (state.Refusal is not null)
                 return new(LicenseStatusKind.Invalid, "The licence server refused the saved licence: " + state.Refusal);
-            if (!(state.LastValidatedUtc > now - OfflineGrace))
+            if (!ConfirmedWithin(state, OfflineGrace))
                 return new(LicenseStatusKind.OfflineGraceExpired,
                     $"The licence has not been confirmed with the licence server for over {OfflineGrace.Days} days. Connect to the internet and check the licence status.");
             return new(LicenseStatusKind.Activated, $"Activated for {state.Email}.");
@@ -189,7 +189,7 @@ public sealed class LicensingService
         var state = LoadState();
         if (string.IsNullOrWhiteSpace(state.LicenseKey))
             return new(false, "No licence key is saved on this computer.");
-        if (!checkWhenCurrent && state.Refusal is null && state.LastValidatedUtc > DateTime.UtcNow - CheckInterval)
+        if (!checkWhenCurrent && state.Refusal is null && ConfirmedWithin(state, CheckInterval))
             return new(true, GetStatus().Message);
         if (CreateClient() is not { } client)
             return new(false, ConfigurationMissingMessage);
@@ -258,6 +258,13 @@ public sealed class LicensingService
         File.WriteAllText(temporary, JsonSerializer.Serialize(state));
         File.Move(temporary, StatePath, true);
     }
+
+    /// <summary>
+    /// Whether the server confirmed the key within the span; a confirmation dated in the future
+    /// does not count.
+    /// </summary>
+    private static bool ConfirmedWithin(LicenseState state, TimeSpan span)
+        => state.LastValidatedUtc is { } confirmed && confirmed <= DateTime.UtcNow && confirmed > DateTime.UtcNow - span;
 
     private static KeygenClient? CreateClient()
     {

@@ -230,6 +230,7 @@ public sealed class LicensingTests : IDisposable
     [InlineData("""{"TrialStartedUtc":"2020-01-01T00:00:00Z"}""", LicenseStatusKind.TrialExpired)]
     [InlineData("""{"TrialStartedUtc":"2099-01-01T00:00:00Z"}""", LicenseStatusKind.TrialExpired)]
     [InlineData("""{"LicenseKey":"KEY-1","LastValidatedUtc":"2020-01-01T00:00:00Z"}""", LicenseStatusKind.OfflineGraceExpired)]
+    [InlineData("""{"LicenseKey":"KEY-1","LastValidatedUtc":"2099-01-01T00:00:00Z"}""", LicenseStatusKind.OfflineGraceExpired)]
     [InlineData("""{"LicenseKey":"KEY-1","ExpiresUtc":"2020-01-01T00:00:00Z"}""", LicenseStatusKind.LicenseExpired)]
     [InlineData("""{"LicenseKey":"KEY-1","Refusal":"suspended"}""", LicenseStatusKind.Invalid)]
     [InlineData("""{"TrialStartedUtc":""", LicenseStatusKind.TrialExpired)]
