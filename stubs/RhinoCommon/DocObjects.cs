@@ -23,8 +23,6 @@ public enum TextHorizontalAlignment { Left, Center, Right }
 
 public enum TextVerticalAlignment { Top, Middle, Bottom }
 
-internal sealed record Font(string FaceName, bool Bold, bool Italic, bool Underlined);
-
 public class ObjectAttributes
 {
     private Dictionary<string, string> _userStrings = new();
@@ -58,7 +56,7 @@ public class RhinoObject
     public Guid Id { get; } = Guid.NewGuid();
     public GeometryBase? Geometry { get; }
     public ObjectAttributes Attributes { get; internal set; }
-    public ObjectType ObjectType { get; }
+    internal ObjectType ObjectType { get; }
 }
 
 public class InstanceObject : RhinoObject
@@ -68,7 +66,7 @@ public class InstanceObject : RhinoObject
         => (InstanceDefinition, InstanceXform) = (definition, xform);
 
     public InstanceDefinition InstanceDefinition { get; }
-    public Transform InstanceXform { get; }
+    private Transform InstanceXform { get; }
     public Point3d InsertionPoint => Point3d.Origin + InstanceXform.Offset;
 }
 

@@ -54,10 +54,10 @@ public abstract class GeometryBase
 
 public abstract class Curve : GeometryBase
 {
-    public abstract IReadOnlyList<Point3d> Points { get; }
+    internal abstract IReadOnlyList<Point3d> Points { get; }
     public Point3d PointAtStart => Points[0];
     public Point3d PointAtEnd => Points[^1];
-    public bool IsClosed => Points.Count > 2 && Points[0] == Points[^1];
+    internal bool IsClosed => Points.Count > 2 && Points[0] == Points[^1];
     public override BoundingBox GetBoundingBox(bool accurate) => BoundingBox.Of(Points);
 }
 
@@ -65,7 +65,7 @@ public class PolylineCurve : Curve
 {
     private readonly List<Point3d> _points;
     public PolylineCurve(IEnumerable<Point3d> points) => _points = points.ToList();
-    public override IReadOnlyList<Point3d> Points => _points;
+    internal override IReadOnlyList<Point3d> Points => _points;
     private protected override void Move(Vector3d offset)
     {
         for (var i = 0; i < _points.Count; i++)
@@ -98,20 +98,19 @@ public class TextEntity : GeometryBase
     public string PlainText { get; set; } = "";
     public double TextHeight { get; set; } = 1;
     public Plane Plane { get; set; } = Plane.WorldXY;
-    private DocObjects.Font Font { get; set; } = new("Arial", false, false, false);
+    private bool _bold;
     public DocObjects.TextHorizontalAlignment TextHorizontalAlignment { get; set; }
     public DocObjects.TextVerticalAlignment TextVerticalAlignment { get; set; }
 
-    public bool SetFacename(bool updateDependents, string facename) => Set(Font with { FaceName = facename });
-    public bool SetBold(bool bold) => Set(Font with { Bold = bold });
-    public bool SetItalic(bool italic) => Set(Font with { Italic = italic });
-    public bool SetUnderline(bool underline) => Set(Font with { Underlined = underline });
-
-    private bool Set(DocObjects.Font font)
+    // The extent estimate below knows no font faces, so only boldness is kept.
+    public bool SetFacename(bool updateDependents, string facename) => true;
+    public bool SetBold(bool bold)
     {
-        Font = font;
+        _bold = bold;
         return true;
     }
+    public bool SetItalic(bool italic) => true;
+    public bool SetUnderline(bool underline) => true;
 
     private protected override void Move(Vector3d offset) => Plane = Plane with { Origin = Plane.Origin + offset };
 
@@ -123,7 +122,7 @@ public class TextEntity : GeometryBase
     public override BoundingBox GetBoundingBox(bool accurate)
     {
         var lines = PlainText.Split('\n');
-        var width = lines.Max(line => line.Length) * TextHeight * (Font.Bold ? 0.66 : 0.6);
+        var width = lines.Max(line => line.Length) * TextHeight * (_bold ? 0.66 : 0.6);
         var height = TextHeight * (1 + 1.6 * (lines.Length - 1));
         var left = Plane.Origin.X - TextHorizontalAlignment switch
         {

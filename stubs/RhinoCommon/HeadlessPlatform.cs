@@ -75,10 +75,6 @@ public class HeadlessHandler : DispatchProxy
                     _selection.Add((int)args[0]!);
                 Raise("OnSelectionChanged");
                 return null;
-            case "UnselectAll":
-                lock (_selection)
-                    _selection.Clear();
-                return null;
             case "get_SelectedRows":
                 lock (_selection)
                     return _selection.ToArray();

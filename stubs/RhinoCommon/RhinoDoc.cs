@@ -34,7 +34,7 @@ namespace Rhino
         public ObjectTable Objects { get; }
         public InstanceDefinitionTable InstanceDefinitions { get; }
         public ViewTable Views { get; } = new();
-        public double ModelAbsoluteTolerance { get; set; } = 0.001;
+        public double ModelAbsoluteTolerance { get; } = 0.001;
 
         /// <summary>Creates a new model and makes it the active one.</summary>
         public static RhinoDoc Create(string? modelTemplateFileName)
