@@ -72,7 +72,8 @@ public class HeadlessHandler : DispatchProxy
                 return ShowMessage();
             case "SelectRow":
                 lock (_selection)
-                    _selection.Add((int)args[0]!);
+                    if (!_selection.Contains((int)args[0]!))
+                        _selection.Add((int)args[0]!);
                 Raise("OnSelectionChanged");
                 return null;
             case "get_SelectedRows":

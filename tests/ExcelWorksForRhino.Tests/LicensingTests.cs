@@ -182,7 +182,7 @@ public sealed class LicensingTests : IDisposable
         Button(options, "Buy Additional Licence").PerformClick();
         Assert.Contains("Unable to open the page.\n\nhttps://store.vendor.example/excelworks", Output);
         Button(options, "View EULA").PerformClick();
-        Assert.Equal("The ExcelWorks EULA has not been bundled in this development build.", eula);
+        Assert.StartsWith("ExcelWorks for Rhino End User Licence Agreement", eula);
         Button(options, "About").PerformClick();
         Assert.Contains($"ExcelWorks for Rhino\nVersion {typeof(ExcelWorksPlugIn).Assembly.GetName().Version}", Output);
     }
