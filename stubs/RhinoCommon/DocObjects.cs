@@ -8,7 +8,6 @@ namespace Rhino.DocObjects;
 [Flags]
 public enum ObjectType : uint
 {
-    None = 0,
     Curve = 4,
     Annotation = 512,
     InstanceReference = 4096,

@@ -35,9 +35,9 @@ namespace Rhino
 
 namespace Rhino.Commands
 {
-    public enum Result { Success, Cancel, Nothing, Failure }
+    public enum Result { Success }
 
-    public enum RunMode { Interactive, Scripted }
+    public enum RunMode { Interactive }
 
     public abstract class Command
     {
@@ -51,7 +51,7 @@ namespace Rhino.Commands
 
 namespace Rhino.PlugIns
 {
-    public enum LoadReturnCode { Success, ErrorShowDialog, ErrorNoDialog }
+    public enum LoadReturnCode { Success }
 
     public enum LoadPlugInResult { Success, SuccessAlreadyLoaded, ErrorUnknown }
 
@@ -128,7 +128,7 @@ namespace Rhino.UI
 
 namespace Rhino.Input
 {
-    public enum GetResult { NoResult, Cancel, Point }
+    public enum GetResult { Cancel, Point }
 }
 
 namespace Rhino.Input.Custom
@@ -176,9 +176,7 @@ namespace Rhino.Runtime.InProcess
     /// </summary>
     public sealed class RhinoCore : IDisposable
     {
-        public RhinoCore() : this([]) { }
-
-        public RhinoCore(string[] args)
+        public RhinoCore()
         {
             if (Eto.Platform.Instance is not UI.HeadlessPlatform)
             {
