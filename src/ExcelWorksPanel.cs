@@ -61,10 +61,22 @@ public sealed class ExcelWorksPanel : Panel
             _panelProgress,
             _status
         }, MinimumSize = new Size(500, 230) };
-        // Changed may fire off the UI thread, so the rebuild is marshalled through AsyncInvoke
-        // before touching the grid.
-        Manager.Changed += (_, _) => Application.Instance.AsyncInvoke(RefreshRows);
+        Manager.Changed += OnLinksChanged;
         RefreshRows();
+    }
+
+    // Changed may fire off the UI thread, so the rebuild is marshalled through AsyncInvoke
+    // before touching the grid.
+    private void OnLinksChanged(object? sender, EventArgs e) => Application.Instance.AsyncInvoke(RefreshRows);
+
+    /// <summary>
+    /// The link manager outlives the panel, so its handler is removed here.
+    /// </summary>
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+            Manager.Changed -= OnLinksChanged;
+        base.Dispose(disposing);
     }
 
     private static Button ActionButton(string text, Color color) => new()
@@ -238,8 +250,8 @@ public sealed class ExcelWorksPanel : Panel
     private async Task RunAsync(Func<Task> action, Button source)
     {
         source.Enabled = false;
-        _progressDialog = new BuildProgressDialog();
-        _progressDialog.Show();
+        var dialog = _progressDialog = new BuildProgressDialog();
+        dialog.Show();
         try
         {
             await action();
@@ -258,10 +270,11 @@ public sealed class ExcelWorksPanel : Panel
         }
         finally
         {
-            _progressDialog.Close();
-            // Cleared so late queued SetStatus calls skip the closed dialog through the null
-            // check.
-            _progressDialog = null;
+            dialog.Close();
+            // Cleared, unless a later action's dialog took the field, so late queued SetStatus
+            // calls skip the closed dialog through the null check.
+            if (_progressDialog == dialog)
+                _progressDialog = null;
             _panelProgress.Indeterminate = false;
             source.Enabled = true;
             UpdateSelectionButtons();

@@ -141,6 +141,25 @@ public sealed class LinkTests : IDisposable
         Assert.Equal(["Item", "Cost", "Timber", "1,234.50"], Texts());
         Assert.Equal("Sheet_A1:B2", Row.TabRange);
         Assert.Contains("\"Address\":\"$A$1:$B$2\"", Instance.Attributes.GetUserString("ExcelWorks.Link"));
+
+        // An update run while a redefine waits for its range leaves the redefine its own dialog.
+        var typing = new Typing();
+        Console.SetIn(typing);
+        Grid.SelectRow(0);
+        Button("Redefine Selected").PerformClick();
+        var waiting = (Form)typeof(ExcelWorksPanel).GetField("_progressDialog", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(_panel)!;
+        await Run("Update Selected");
+        Assert.True(waiting.Visible);
+        typing.Lines.Add("");
+        await Host.Until(() => Status == "Cancelled");
+        Assert.False(waiting.Visible);
+    }
+
+    /// <summary>A console whose lines are typed while the test runs.</summary>
+    private sealed class Typing : TextReader
+    {
+        public System.Collections.Concurrent.BlockingCollection<string> Lines { get; } = new();
+        public override string? ReadLine() => Lines.Take();
     }
 
     [Fact]
