@@ -38,10 +38,10 @@ namespace ExcelWorksForRhino
                 HAlign(horizontal), VAlign(vertical),
                 Convert.ToBoolean(displayCell.WrapText),
                 Convert.ToBoolean(displayCell.ShrinkToFit),
-                BorderWeight(cell.Borders[7]),  // left edge
-                BorderWeight(cell.Borders[8]),  // top edge
-                BorderWeight(cell.Borders[10]), // right edge
-                BorderWeight(cell.Borders[9])); // bottom edge
+                BorderWeight(displayCell.Borders[7]),  // left edge
+                BorderWeight(displayCell.Borders[8]),  // top edge
+                BorderWeight(displayCell.Borders[10]), // right edge
+                BorderWeight(displayCell.Borders[9])); // bottom edge
 
             return style;
         }

@@ -322,8 +322,8 @@ internal sealed class OpenXmlStyleReader : IDisposable
     return style switch
     {
       "hair" => 0.18,
-      "thin" or "dotted" or "dashed" => 0.35,
-      "medium" or "mediumDashed" or "mediumDashDot" or "mediumDashDotDot" => 0.70,
+      "thin" or "dotted" or "dashed" or "dashDot" or "dashDotDot" => 0.35,
+      "medium" or "mediumDashed" or "mediumDashDot" or "mediumDashDotDot" or "slantDashDot" => 0.70,
       "double" or "thick" => 1.05,
       _ => 0.0
     };
