@@ -65,8 +65,10 @@ public sealed class ExcelWorksPanel : Panel
         RefreshRows();
     }
 
-    // Changed may fire off the UI thread, so the rebuild is marshalled through AsyncInvoke
-    // before touching the grid.
+    /// <summary>
+    /// Changed may fire off the UI thread, so the rebuild is marshalled through AsyncInvoke
+    /// before touching the grid.
+    /// </summary>
     private void OnLinksChanged(object? sender, EventArgs e) => Application.Instance.AsyncInvoke(RefreshRows);
 
     /// <summary>

@@ -151,8 +151,8 @@ public sealed class LinkTests : IDisposable
         await Run("Update Selected");
         Assert.True(waiting.Visible);
         typing.Lines.Add("");
-        await Host.Until(() => Status == "Cancelled");
-        Assert.False(waiting.Visible);
+        await Host.Until(() => !waiting.Visible);
+        Assert.Equal("Cancelled", Status);
     }
 
     /// <summary>A console whose lines are typed while the test runs.</summary>
